@@ -289,9 +289,9 @@ internal static class Installatore
     // lì non si riesce a scrivere si usa la cartella dei dati locali
     // dell'utente, così il messaggio finale punta sempre a qualcosa di reale.
     static string CartellaDiInstallazione() {
-        string radice = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
-        string cartella = Path.Combine(radice, "BelroNia");
         try {
+            string radice = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+            string cartella = Path.Combine(radice, "BelroNia");
             Directory.CreateDirectory(cartella);
             string prova = Path.Combine(cartella, "prova-scrittura.tmp");
             File.WriteAllText(prova, "x");
@@ -322,7 +322,7 @@ internal static class Installatore
             int tot = zip.Entries.Count;
             int fatti = 0;
             foreach (var voce in zip.Entries) {
-                string rel = voce.FullName.Replace('/', '\\');
+                string rel = voce.FullName.Replace('/', Path.DirectorySeparatorChar);
                 if (rel.Contains("..")) continue;        // nessun percorso che esce da destinazione
                 string dove = Path.Combine(destinazione, rel);
                 if (voce.Name.Length == 0) {              // voce di cartella
@@ -352,11 +352,13 @@ internal static class Installatore
             string wscript = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe");
 
             if (!File.Exists(vbsAvvio)) {
+                Registra(cartella, "manca " + vbsAvvio);
                 return 3;
             }
 
             object shell = CreaWScriptShell();
             if (shell == null) {
+                Registra(cartella, "WScript.Shell non disponibile: impossibile creare i collegamenti");
                 return 3; // WScript.Shell non disponibile (raro ma possibile)
             }
 
@@ -385,9 +387,19 @@ internal static class Installatore
                 CreateNoWindow = true
             });
             return 0;
-        } catch {
+        } catch (Exception e) {
+            Registra(cartella, e.ToString());
             return 3; // eccezione non prevista -> errore
         }
+    }
+
+    // Il dettaglio di un'installazione non riuscita, in installazione.log nella cartella
+    // installata: e' il file che il messaggio finale chiede di allegare.
+    static void Registra(string cartella, string motivo) {
+        try {
+            File.AppendAllText(Path.Combine(cartella, "installazione.log"),
+                DateTime.Now + "  " + motivo + Environment.NewLine);
+        } catch { }
     }
 
     static object CreaWScriptShell() {
