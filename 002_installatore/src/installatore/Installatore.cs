@@ -247,13 +247,13 @@ internal static class Installatore
             f.Seek(f.Length - 16 - lungo, SeekOrigin.Begin);
             using (var uscita = new FileStream(zip, FileMode.Create, FileAccess.Write)) {
                 byte[] buffer = new byte[512 * 1024];
-                long da = lungo;
+                long daCopiare = lungo;
                 long copiati = 0;
-                while (da > 0) {
-                    int letti = f.Read(buffer, 0, (int)Math.Min(buffer.Length, da));
+                while (daCopiare > 0) {
+                    int letti = f.Read(buffer, 0, (int)Math.Min(buffer.Length, daCopiare));
                     if (letti <= 0) return null;
                     uscita.Write(buffer, 0, letti);
-                    da -= letti;
+                    daCopiare -= letti;
                     copiati += letti;
                     Mostra(null, null, 5 + (int)(10 * copiati / lungo));
                 }
@@ -347,7 +347,7 @@ internal static class Installatore
     static int EseguiInstallazione(string cartella) {
         try {
             string vbsAvvio = Path.Combine(cartella, "avvio-nascosto.vbs");
-            string setupVB = Path.Combine(cartella, "BelroNia.exe");
+            string eseguibile = Path.Combine(cartella, "BelroNia.exe");
             string icona = Path.Combine(cartella, "BelroNia.ico");
             string wscript = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe");
 
@@ -369,8 +369,8 @@ internal static class Installatore
                 // Collegamento sul Desktop con l'eseguibile del programma, se esiste;
                 // altrimenti wscript.exe con lo .vbs.
                 string collegamentoDesktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "BelroNia.lnk");
-                if (File.Exists(setupVB)) {
-                    CreaCollegamento(shell, collegamentoDesktop, setupVB, "", cartella, icona, "BelroNia: avvia il programma che fa funzionare le web app.", 1);
+                if (File.Exists(eseguibile)) {
+                    CreaCollegamento(shell, collegamentoDesktop, eseguibile, "", cartella, icona, "BelroNia: avvia il programma che fa funzionare le web app.", 1);
                 } else {
                     CreaCollegamento(shell, collegamentoDesktop, wscript, "\"" + vbsAvvio + "\"", cartella, icona, "BelroNia.", 1);
                 }
