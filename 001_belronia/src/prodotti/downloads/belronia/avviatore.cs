@@ -266,8 +266,7 @@ internal static class Avviatore
                 {
                     try
                     {
-                        byte[] datiLogo = File.ReadAllBytes(p);
-                        using (MemoryStream ms = new MemoryStream(datiLogo))
+                        using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(p)))
                             logo.Image = new Bitmap(Image.FromStream(ms));
                     }
                     catch { }
